@@ -35,8 +35,8 @@ namespace KNmPrencWCF
         public static void Main(string[] args)
         {
             int puerto = args.Length > 0 ? int.Parse(args[0]) : 8523;
-            Abrir(puerto);
-            Console.WriteLine("KNmPrencWCF escuchando en net.tcp://127.0.0.1:" + puerto + "/KNmPrencWCF");
+            var host = Abrir(puerto);
+            Console.WriteLine("KNmPrencWCF escuchando en " + host.Description.Endpoints[0].Address);
             Thread.Sleep(Timeout.Infinite);
         }
 
