@@ -27,7 +27,7 @@ namespace KNmPrencWCF
         public static ServiceHost Abrir(int puerto)
         {
             var host = new ServiceHost(typeof(KNmPrencWCF));
-            host.AddServiceEndpoint(typeof(IKNmPrencWCF), new NetTcpBinding(SecurityMode.None), "net.tcp://127.0.0.1:" + puerto + "/KNmPrencWCF");
+            host.AddServiceEndpoint(typeof(IKNmPrencWCF), new NetTcpBinding(SecurityMode.Transport), "net.tcp://127.0.0.1:" + puerto + "/KNmPrencWCF");
             host.Open();
             return host;
         }

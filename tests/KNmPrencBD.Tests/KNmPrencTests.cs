@@ -281,7 +281,7 @@ namespace KNmPrencBD.Tests
         }
 
         [Fact]
-        public void Reconexion_con_login_rechazado_lanza_COMException()
+        public void Reconexion_con_login_rechazado_o_sin_respuesta_lanza_COMException()
         {
             using (var servidor = new Servidor())
             {
@@ -292,6 +292,15 @@ namespace KNmPrencBD.Tests
                 servidor.Abrir();
 
                 Assert.Equal("Falta el usuario o la contraseña", Assert.Throws<COMException>(() => prenc.EjecutarSQL(new object[] { "SELECT 1" }, out datos, out error)).Message);
+
+                // En el puerto queda algo que acepta la conexión y la corta: el nuevo login no llega al servidor.
+                servidor.Host.Close();
+                var escucha = new TcpListener(IPAddress.Loopback, int.Parse(servidor.Puerto));
+                escucha.Start();
+                escucha.AcceptTcpClientAsync().ContinueWith(conexion => conexion.Result.Close());
+
+                Assert.Throws<COMException>(() => prenc.EjecutarSQL(new object[] { "SELECT 1" }, out datos, out error));
+                escucha.Stop();
                 prenc.Dispose();
             }
         }

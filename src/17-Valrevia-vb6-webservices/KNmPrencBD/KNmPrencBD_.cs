@@ -512,7 +512,8 @@ namespace KNmPrencBD
             Set_Appserver(g_valueA, g_valueB);
             int RetVal = ProgramLogin(g_data_in, out g_data_out, out g_Txterror);
 
-            if (RetVal == 1)
+            // Sin respuesta del servidor ProgramLogin también devuelve 0, con 0 en los datos de salida.
+            if (RetVal == 1 || g_data_out is int)
             {
                 throw new COMException(g_Txterror);
             }

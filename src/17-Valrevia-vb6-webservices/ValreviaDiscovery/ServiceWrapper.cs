@@ -10,7 +10,7 @@ namespace ValreviaDiscovery
     {
         public ServiceWrapper(string server, string port)
         {
-            var binding = new NetTcpBinding(SecurityMode.None);
+            var binding = new NetTcpBinding(SecurityMode.Transport);
             var address = new EndpointAddress("net.tcp://" + server + ":" + port + "/" + typeof(T).Name.Substring(1));
 
             Channel = new ChannelFactory<T>(binding, address).CreateChannel();
