@@ -17,8 +17,8 @@ namespace KNmPrencBD
         private object g_data_in;
         private object g_data_out;
         private string g_Txterror;
-        private string g_valueA;
-        private string g_valueB;
+        private string g_server;
+        private string g_port;
         private string Message = "El tiempo de inactividad ha sido superado, por favor ingrese nuevamente";
 
         public KNmPrenc()
@@ -509,7 +509,7 @@ namespace KNmPrencBD
 
         private void InicializaServer()
         {
-            Set_Appserver(g_valueA, g_valueB);
+            Set_Appserver(g_server, g_port);
             int RetVal = ProgramLogin(g_data_in, out g_data_out, out g_Txterror);
 
             // Sin respuesta del servidor ProgramLogin también devuelve 0, con 0 en los datos de salida.
@@ -519,12 +519,12 @@ namespace KNmPrencBD
             }
         }
 
-        public void Set_Appserver(string valueA, string valueB)
+        public void Set_Appserver(string server, string port)
         {
-            g_valueA = valueA;
-            g_valueB = valueB;
+            g_server = server;
+            g_port = port;
 
-            com = new ServiceWrapper<ServiceReference.IKNmPrencWCF>(valueA, valueB).Channel;
+            com = new ServiceWrapper<ServiceReference.IKNmPrencWCF>(server, port).Channel;
         }
 
         private void OnChannelFaulted(object sender, EventArgs e)
