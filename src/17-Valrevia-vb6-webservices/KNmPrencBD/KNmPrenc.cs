@@ -340,8 +340,7 @@ namespace KNmPrencBD
         {
             try
             {
-                var recibe = com.BuscarFechaServidor();
-                return recibe;
+                return com.BuscarFechaServidor();
             }
             catch (FaultException ex)
             {
@@ -419,8 +418,7 @@ namespace KNmPrencBD
             try
             {
                 object[] pDataIN2 = (object[])pDataIN;
-                int px = com.GenerarRMT(pDataIN2);
-                return px;
+                return com.GenerarRMT(pDataIN2);
             }
             catch (FaultException ex)
             {
